@@ -162,5 +162,18 @@ public sealed class Preferences {
         ShaderWorkers=Math.Max(0,Math.Min(16,ShaderWorkers));
     }
     public int TextureDetail;
+    public bool InfiniteHealth, InfiniteEnergy, NoRandomBattles;
+    /// <summary>
+    /// Older native executables reject options they do not know, so cheats are passed only to the
+    /// current one, each in its on or off form.
+    /// </summary>
+    internal string[] CheatArguments(bool currentNative) {
+        if(!currentNative) return new string[0];
+        return new[] {
+            (InfiniteHealth?"--":"--no-")+"ea_cheat_infinite_hp",
+            (InfiniteEnergy?"--":"--no-")+"ea_cheat_infinite_ep",
+            (NoRandomBattles?"--":"--no-")+"ea_cheat_no_encounters",
+        };
+    }
 }
 }

@@ -57,8 +57,9 @@ namespace EnchantedArmsPC {
   }
   internal static string NormalizeRoot(string root){
    var full=Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar,Path.AltDirectorySeparatorChar);
-   // Rejects both a bare drive like C:\ and a share root, where the full path equals its own root.
-   if(Path.GetDirectoryName(full)==null||
+   // Rejects both a bare drive like C:\ and a share root, where the full path equals its own root,
+   // and the root /, which trims to nothing.
+   if(full.Length==0||Path.GetDirectoryName(full)==null||
       string.Equals(full,Path.GetPathRoot(full).TrimEnd('\\'),StringComparison.OrdinalIgnoreCase))
     throw new InvalidOperationException("A drive or share root cannot be uninstalled.");
    // Only an exact match with a special folder is refused; subfolders of them are allowed.
@@ -71,7 +72,7 @@ namespace EnchantedArmsPC {
    var downloads=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),"Downloads");
    if(string.Equals(full,downloads,StringComparison.OrdinalIgnoreCase))
     throw new InvalidOperationException("The Downloads folder cannot be deleted. Move the installation into its own folder first.");
-   if(string.Equals(full,Path.GetTempPath().TrimEnd('\\'),StringComparison.OrdinalIgnoreCase))
+   if(string.Equals(full,Path.GetTempPath().TrimEnd('\\','/'),StringComparison.OrdinalIgnoreCase))
     throw new InvalidOperationException("The shared temporary folder cannot be uninstalled.");
    return full;
   }
@@ -167,10 +168,12 @@ namespace EnchantedArmsPC {
   static void WaitForParent(UninstallRequest request){
    try{using(var p=Process.GetProcessById(request.ParentPid)){
     // Comparing start times guards against the saved process ID having been reused by another
-    // process.
-    if(p.StartTime.ToUniversalTime().Ticks!=request.ParentStartTicks)
+    // process. A start time is worked out from the clock at each reading, so two readings of one
+    // process can differ by some milliseconds.
+    if(Math.Abs(p.StartTime.ToUniversalTime().Ticks-request.ParentStartTicks)>=TimeSpan.TicksPerSecond)
      throw new InvalidOperationException("The launcher process changed. Open the launcher and try uninstalling again.");
-    if(!p.WaitForExit(60000))
+    // Mono cannot wait for a process that it did not start, so the exit is polled.
+    if(!SpinWait.SpinUntil(()=>p.HasExited,60000))
      throw new InvalidOperationException("The launcher did not close. No files were deleted.");
    }}catch(ArgumentException){}
   }
@@ -212,11 +215,11 @@ namespace EnchantedArmsPC {
      // ValidateRoot on a retry.
      if(path==root&&new[]{"EnchantedArmsLauncher.exe","release.json",
        "enchantedarmsrecomp_manifest.toml"}.Contains(data.Name,StringComparer.OrdinalIgnoreCase))continue;
-     RemoveEntry(path+@"\"+data.Name,root);
+     RemoveEntry(path+Path.DirectorySeparatorChar+data.Name,root);
     }while(FindNextFileW(h,out data));int e=Marshal.GetLastWin32Error();if(e!=18)throw new Win32Exception(e);}
     finally{FindClose(h);}
     if(path==root)foreach(var name in new[]{"EnchantedArmsLauncher.exe","release.json","enchantedarmsrecomp_manifest.toml"})
-     RemoveEntry(path+@"\"+name,root);
+     RemoveEntry(path+Path.DirectorySeparatorChar+name,root);
    }
    // Bit 1 is read-only, which makes DeleteFileW fail, so it is cleared first.
    if((attributes&1)!=0&&!SetFileAttributesW(Extended(path),attributes&~1u))

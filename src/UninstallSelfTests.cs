@@ -150,7 +150,7 @@ internal static class UninstallSelfTests {
    // The folder is recursively deleted only if it is under the temp path and carries this run's
    // token. Otherwise the exception thrown here replaces any earlier one.
    string full = Path.GetFullPath(temp);
-   Check(Uninstall.IsInside(full, Path.GetTempPath().TrimEnd('\\'))
+   Check(Uninstall.IsInside(full, Path.GetTempPath().TrimEnd('\\', '/'))
      && Path.GetFileName(full) == "EnchantedArmsPC-uninstall-" + token,
     "Unsafe helper fixture cleanup target");
    if (Directory.Exists(temp)) {
@@ -169,7 +169,7 @@ internal static class UninstallSelfTests {
   // Random disposable root: repeated runs cannot observe earlier fixtures.
   Directory.CreateDirectory(temporary);
   try {
-   Check(Uninstall.IsInside(temporary, Path.GetTempPath().TrimEnd('\\')),
+   Check(Uninstall.IsInside(temporary, Path.GetTempPath().TrimEnd('\\', '/')),
     "Test scope escaped temporary storage");
    // Roots, profile, Desktop, Documents, and temporary storage are never ownership.
    foreach (string root in new [] {Path.GetPathRoot(temporary),
@@ -255,7 +255,9 @@ internal static class UninstallSelfTests {
    // The hardlink shared this file, so removing the link must leave its content intact.
    Check(File.ReadAllText(externalFile) == "external original ISO sentinel",
     "External data was changed");
-   // Only a shortcut pointing at this installation's launcher is recognized.
+   // Only a shortcut pointing at this installation's launcher is recognized. Shortcuts need the
+   // WScript.Shell object, which only Windows has.
+   if (Environment.OSVersion.Platform == PlatformID.Win32NT) {
    string shortcuts = Path.Combine(temporary, "shortcuts");
    Program.Shortcut(shortcuts, null);
    string shortcut = Path.Combine(shortcuts, "EnchantedArmsPC.lnk");
@@ -265,6 +267,7 @@ internal static class UninstallSelfTests {
    // full target path.
    Check(!Uninstall.ShortcutTargets(shortcut, Path.Combine(external,
      "EnchantedArmsLauncher.exe")), "Other installation shortcut matched");
+   }
    CleanupHelperTest();
    return 0;
   } catch (Exception exception) {
@@ -274,7 +277,7 @@ internal static class UninstallSelfTests {
    // An unsafe target throws from finally, which replaces the 0 or 29 return value with an
    // exception.
    string full = Path.GetFullPath(temporary);
-   if (!Uninstall.IsInside(full, Path.GetTempPath().TrimEnd('\\'))
+   if (!Uninstall.IsInside(full, Path.GetTempPath().TrimEnd('\\', '/'))
        || !Path.GetFileName(full).StartsWith("ea-uninstall-test-", StringComparison.Ordinal)) {
     throw new InvalidOperationException("Unsafe test cleanup target");
    }
