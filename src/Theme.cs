@@ -24,7 +24,7 @@ namespace EnchantedArmsPC {
     /// text wraps inside width.
     /// </summary>
     internal static Label Label(string text, int width) {
-      return new Label { Text = text, AutoSize = true, MaximumSize = new Size(width, 0), Width = width,
+      return new Label { Text = text, AutoSize = true, MaximumSize = new Size(width, 0),
         ForeColor = Text, BackColor = Color.Transparent };
     }
 

@@ -67,7 +67,8 @@ static int fail_errno(void) { return fail(windows_error(errno)); }
 
 static size_t wide_length(const WCHAR *text) { size_t n = 0; while (text[n]) n++; return n; }
 
-/* UTF-16 to UTF-8, for count units or up to the terminator when count is -1. */
+/* UTF-16 to UTF-8, for count units or up to the terminator when count is -1. Three bytes a unit
+ * are enough: a character of four bytes takes two units. */
 static char *narrow(const WCHAR *text, long count) {
     size_t n = count < 0 ? wide_length(text) : (size_t)count, used = 0;
     char *out = malloc(n * 3 + 1);
@@ -77,7 +78,7 @@ static char *narrow(const WCHAR *text, long count) {
         if (c < 0x80) out[used++] = (char)c;
         else if (c < 0x800) { out[used++] = (char)(0xC0 | c >> 6); out[used++] = (char)(0x80 | (c & 0x3F)); }
         else if (c < 0x10000) { out[used++] = (char)(0xE0 | c >> 12); out[used++] = (char)(0x80 | (c >> 6 & 0x3F)); out[used++] = (char)(0x80 | (c & 0x3F)); }
-        else { out = realloc(out, n * 3 + 2); out[used++] = (char)(0xF0 | c >> 18); out[used++] = (char)(0x80 | (c >> 12 & 0x3F)); out[used++] = (char)(0x80 | (c >> 6 & 0x3F)); out[used++] = (char)(0x80 | (c & 0x3F)); }
+        else { out[used++] = (char)(0xF0 | c >> 18); out[used++] = (char)(0x80 | (c >> 12 & 0x3F)); out[used++] = (char)(0x80 | (c >> 6 & 0x3F)); out[used++] = (char)(0x80 | (c & 0x3F)); }
     }
     out[used] = 0;
     return out;
