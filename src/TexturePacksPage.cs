@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 namespace EnchantedArmsPC {
@@ -63,8 +62,9 @@ internal sealed class TexturePacksPage : UserControl {
   tokens.Clear(); choice.Items.Clear(); choice.Items.Add("Original textures");
   string packs=Path.Combine(Program.Local,"texture-packs");
   if(Directory.Exists(packs)) foreach(string folder in Directory.GetDirectories(packs)) {
-   string token=Path.GetFileName(folder);
-   if(!Regex.IsMatch(token,@"^[a-z0-9][a-z0-9-]{0,47}-[0-9a-f]{16}$")) continue;
+   // Only a folder named in the token form that Preferences keeps is a pack.
+   var named=new Preferences{TexturePack=Path.GetFileName(folder)}; named.NormalizeExperience();
+   string token=named.TexturePack; if(token.Length==0) continue;
    tokens.Add(token); choice.Items.Add(token.Substring(0,token.Length-17));
   }
   choice.SelectedIndex=0;
