@@ -12,6 +12,7 @@ namespace EnchantedArmsPC {
     Bitmap artwork;
     public EtherBackdrop() {
       DoubleBuffered = true;
+      ResizeRedraw = true;
       BackColor = Theme.Background;
     }
 
