@@ -1,250 +1,258 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
+using System.Web.Script.Serialization;
 using System.Windows.Forms;
-
-namespace EnchantedArmsPC {
-    internal sealed class ControlsPage : UserControl {
-        private static CheckBox Check(string text) { return new CheckBox { Text = text, AutoSize = true, ForeColor = Theme.Text }; }
-        private static NumericUpDown Number(int min, int max) { return new NumericUpDown { Minimum = min, Maximum = max, Width = 90, BackColor = Theme.Panel, ForeColor = Theme.Text }; }
-
-        private readonly System.Windows.Forms.TextBox[] keys = new System.Windows.Forms.TextBox[Preferences.ControlNames.Length];
-        private readonly ComboBox[] pads = new ComboBox[14];
-
-        private readonly NumericUpDown left = Number(0, 40);
-        private readonly NumericUpDown right = Number(0, 40);
-        private readonly NumericUpDown response = Number(25, 200);
-        private readonly NumericUpDown mouseSpeed = Number(1, 1000);
-        private readonly CheckBox invert = Check("Invert camera Y");
-        private readonly CheckBox mouse = Check("Mouse camera · F2 releases/captures mouse");
-        private readonly CheckBox swap = Check("Swap controller triggers");
-        private bool changing;
-        public ControlsPage() {
-            AutoSize = true; Dock = DockStyle.Top; BackColor = Theme.Background;
-            TableLayoutPanel grid = new TableLayoutPanel { AutoSize = true, Dock = DockStyle.Top, ColumnCount = 3, Padding = new Padding(6, 0, 2, 12) };
-            Controls.Add(grid);
-            grid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 140));
-            grid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 175));
-            grid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 160));
-            grid.Controls.Add(Theme.Heading("Your controls"), 0, grid.RowCount++); grid.SetColumnSpan(grid.Controls[grid.Controls.Count - 1], 3);
-            Action<string, Control, Control> row = (name, a, b) => { int r = grid.RowCount++; grid.Controls.Add(Theme.Label(name, 135), 0, r); grid.Controls.Add(a, 1, r); if (b != null) grid.Controls.Add(b, 2, r); };
-            row("Button", Theme.Label("Keyboard", 165), Theme.Label("Controller", 150));
-            for (int i = 0; i < keys.Length; i++) {
-                int index = i;
-                keys[i] = new System.Windows.Forms.TextBox { Width = 165, BackColor = Theme.Panel, ForeColor = Theme.Text, ReadOnly = true, BorderStyle = BorderStyle.FixedSingle };
-                // Without this, arrow, Tab and similar keys would move focus instead of reaching
-                // KeyDown, so they could not be bound.
-                keys[i].PreviewKeyDown += (s, e) => { e.IsInputKey = true; };
-                keys[i].KeyDown += (s, e) => {
-                    // KeyName returns null for keys it cannot name, and those presses are ignored.
-                    e.SuppressKeyPress = true; string key = KeyName(e.KeyCode); if (key == null) return;
-                    if (e.KeyCode == Keys.Delete) key = "";
-                    else key = (e.Control ? "Ctrl+" : "") + (e.Alt ? "Alt+" : "") + (e.Shift ? "Shift+" : "") + key;
-                    // A combination that ValidBinding rejects leaves the field as it was.
-                    if (Preferences.ValidBinding(key)) keys[index].Text = key;
-                };
-                if (i < 14) {
-                    pads[i] = Theme.Choice(150, Preferences.ControlNames.Take(14).ToArray());
-                    pads[i].SelectedIndexChanged += (s, e) => {
-                        if (changing) return;
-                        int selected = pads[index].SelectedIndex;
-                        // Look for another controller box that already holds the value just
-                        // chosen.
-                        int other = Array.FindIndex(pads, c => !ReferenceEquals(c, pads[index]) && c.SelectedIndex == selected);
-                        if (other < 0) return;
-                        // If the 14 choices were distinct before this change, the only free value
-                        // is the one this box just left, so the two boxes swap. The guard stops
-                        // the programmatic change from running this handler again.
-                        int free = Enumerable.Range(0, 14).First(n => !pads.Any(c => c.SelectedIndex == n));
-                        changing = true; pads[other].SelectedIndex = free; changing = false;
-                    };
-                }
-                row(Preferences.ControlNames[i], keys[i], i < 14 ? pads[i] : null);
-            }
-            row("Left dead zone %", left, null); row("Right dead zone %", right, null); row("Camera response %", response, null); row("Mouse sensitivity %", mouseSpeed, null);
-            foreach (CheckBox box in new[] { invert, mouse, swap }) { int r = grid.RowCount++; grid.Controls.Add(box, 0, r); grid.SetColumnSpan(box, 3); }
-            int note = grid.RowCount++; Label hint = Theme.Label("Click a keyboard field and press a key combination. Delete clears it. F2/F6/F8 stay reserved. Controller remaps swap assignments automatically. Camera response changes stick input within the game's limits.", 465);
-            grid.Controls.Add(hint, 0, note); grid.SetColumnSpan(hint, 3);
-            // This only fills the fields with defaults. Nothing is stored until ReadValues copies
-            // them into a Preferences.
-            EtherButton reset = Theme.Button("Reset controls", 180, false); int rr = grid.RowCount++; grid.Controls.Add(reset, 0, rr); grid.SetColumnSpan(reset, 3); reset.Click += (s, e) => LoadValues(new Preferences());
-        }
-
-        private static string KeyName(Keys key) {
-            int code = (int)key;
-            // Virtual-key codes 65–90 are A–Z and 48–57 are 0–9, so the code itself is the
-            // character.
-            if ((code >= 65 && code <= 90) || (code >= 48 && code <= 57)) return ((char)code).ToString();
-            // 112–135 are F1–F24, so 112 gives "F1".
-            if (code >= 112 && code <= 135) return "F" + (code - 111);
-            if (code >= 96 && code <= 105) return "Numpad" + (code - 96);
-            switch (key) {
-                case Keys.Back: return "Backspace"; case Keys.Return: return "Return"; case Keys.Prior: return "PageUp"; case Keys.Next: return "PageDown";
-                case Keys.OemSemicolon: return "Semicolon"; case Keys.OemQuotes: return "Quote"; case Keys.Oemcomma: return "Comma"; case Keys.OemPeriod: return "Period";
-                case Keys.OemQuestion: return "Slash"; case Keys.OemPipe: return "Backslash"; case Keys.OemMinus: return "Minus"; case Keys.Oemplus: return "Plus";
-                case Keys.OemOpenBrackets: return "LBracket"; case Keys.OemCloseBrackets: return "RBracket"; case Keys.Oemtilde: return "Backtick";
-            }
-            // Any other key is named by its enum name, but only if ValidBinding accepts that name.
-            // Otherwise null means the key is ignored.
-            string name = key.ToString(); return Preferences.ValidBinding(name) ? name : null;
-        }
-
-        internal void LoadValues(Preferences p) {
-            // The guard stays set while the boxes are filled one at a time, so temporary
-            // duplicates are not swapped away.
-            p.NormalizeControls(); changing = true;
-            for (int i = 0; i < keys.Length; i++) keys[i].Text = p.Keys[i];
-            for (int i = 0; i < 14; i++) pads[i].SelectedIndex = p.PadButtons[i];
-            changing = false;
-            left.Value = p.LeftDeadzone; right.Value = p.RightDeadzone; response.Value = p.CameraResponse; mouseSpeed.Value = p.MouseSensitivity;
-            invert.Checked = p.InvertCameraY; mouse.Checked = p.MouseCamera; swap.Checked = p.SwapTriggers;
-        }
-        internal void ReadValues(Preferences p) {
-            p.Keys = keys.Select(c => c.Text).ToArray(); p.PadButtons = pads.Select(c => c.SelectedIndex).ToArray();
-            p.LeftDeadzone = (int)left.Value; p.RightDeadzone = (int)right.Value; p.CameraResponse = (int)response.Value; p.MouseSensitivity = (int)mouseSpeed.Value;
-            p.InvertCameraY = invert.Checked; p.MouseCamera = mouse.Checked; p.SwapTriggers = swap.Checked; p.NormalizeControls();
-        }
-    }
-
-    internal static class InstallLocation {
-        internal static string Unavailable;
+namespace EnchantedArmsPC
+{
+    internal static class Program
+    {
+        internal const string Version = "0.5.8-preview";
         /// <summary>
-        /// If this file exists, it records the separate build folder that the launcher redirects
-        /// to.
+        /// BaseDirectory normally ends in a separator. Trimming it keeps Root stable for hashing in
+        /// InstanceName and for building paths.
         /// </summary>
-        private static string Pointer { get { return Path.Combine(Program.Local, "installed-location.json"); } }
-        internal static string Selected(Preferences preferences) {
-            return !string.IsNullOrWhiteSpace(preferences.BuildLocation) ? Path.GetFullPath(preferences.BuildLocation.Trim()) : Program.Root;
+        internal static readonly string Root = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
+        internal static readonly string Local = Path.Combine(Root, ".local");
+        internal static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
+        internal static EventWaitHandle PlayRequest, ActivateRequest, RequestAcknowledged;
+        private static readonly object DiagnosticLock = new object();
+        [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
+        private static extern void SHChangeNotify(uint eventId, uint flags, string item, IntPtr other);
+        [DllImport("user32.dll")]
+        private static extern IntPtr GetProcessWindowStation();
+        [DllImport("user32.dll")]
+        private static extern IntPtr GetThreadDesktop(uint threadId);
+        [DllImport("kernel32.dll")]
+        private static extern uint GetCurrentThreadId();
+        [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+        private static extern bool GetUserObjectInformation(IntPtr handle, int index, StringBuilder value, int length, out int needed);
+        private static string UserObjectName(IntPtr handle)
+        {
+            StringBuilder value = new StringBuilder(512); int needed;
+            // Index 2 asks for the object's name. The length is given in bytes, hence Capacity * 2
+            // for UTF-16. If the name can't be read, the fallback includes the process id, so two
+            // such launchers never share an instance name.
+            return handle == IntPtr.Zero || !GetUserObjectInformation(handle, 2, value, value.Capacity * 2, out needed)
+                ? "unknown-process-" + Process.GetCurrentProcess().Id : value.ToString();
         }
-        private static Dictionary<string, object> Read(string path) { return Program.Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(path)); }
-        internal static bool Same(string a, string b) {
-            // Comparison ignores case and trailing separators, so "C:\Games\" equals "c:\games".
-            return string.Equals(Path.GetFullPath(a).TrimEnd('\\', '/'), Path.GetFullPath(b).TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase);
+        private static string DesktopContext()
+        {
+            return UserObjectName(GetProcessWindowStation()) + "\\" + UserObjectName(GetThreadDesktop(GetCurrentThreadId()));
         }
-        internal static void RegularPath(string path) {
-            // Walks from the path up to its root. Parts that do not exist are skipped, and any
-            // existing link or junction rejects the whole path.
-            for (string item = path; !string.IsNullOrEmpty(item); item = Path.GetDirectoryName(item))
-                if ((Directory.Exists(item) || File.Exists(item)) && (File.GetAttributes(item) & FileAttributes.ReparsePoint) != 0)
-                    throw new InvalidOperationException("Choose a regular folder without linked or redirected parent folders.");
+        internal static string InstanceName(string root, string desktop)
+        {
+            // Both parts are upper-cased so that differences in case still map to one mutex. The
+            // SHA-256 hex gives a fixed 64-character name with no backslashes from the path, since
+            // only the "Local\" prefix may contain one.
+            using (SHA256 hash = SHA256.Create()) return "Local\\EnchantedArmsPC." +
+                BitConverter.ToString(hash.ComputeHash(Encoding.UTF8.GetBytes(root.ToUpperInvariant() + "|" + desktop.ToUpperInvariant()))).Replace("-", "");
         }
-        internal static bool ProjectFolder(string path) {
-            try {
-                RegularPath(path);
-                foreach (string item in new[] { "release.json", "enchantedarmsrecomp_manifest.toml", "scripts/setup.ps1" }) RegularPath(Path.Combine(path, item));
-                var release = Read(Path.Combine(path, "release.json"));
-                // Any read, parse or missing-key failure counts as "not a project". The version
-                // must be three dotted numbers, such as 1.2.3.
-                return Regex.IsMatch(Convert.ToString(release["version"]), @"^\d+\.\d+\.\d+$") && File.Exists(Path.Combine(path, "scripts/setup.ps1")) && File.ReadAllText(Path.Combine(path, "enchantedarmsrecomp_manifest.toml")).Contains("name = \"enchantedarmsrecomp\"");
-            } catch (Exception) { return false; }
+        internal static void Diagnostic(string message)
+        {
+            // A fixed lock keeps log appends from several threads atomic.
+            lock (DiagnosticLock)
+                try
+                {string logs = Path.Combine(Local, "logs"); Directory.CreateDirectory(logs); string log = Path.Combine(logs, "launcher.log");
+                    // A log over 2 MiB (2 * 1024 * 1024 bytes) is copied over any earlier
+                    // .previous file. If the copy throws, the catch skips the truncation below, so
+                    // the log is never cleared without a copy.
+                    if (File.Exists(log) && new FileInfo(log).Length > 2097152) File.Copy(log, log + ".previous", true);
+                    if (File.Exists(log) && new FileInfo(log).Length > 2097152) File.WriteAllText(log, "");
+                    File.AppendAllText(log, DateTime.UtcNow.ToString("o") + " [" + Process.GetCurrentProcess().Id + "] " + message + Environment.NewLine);}catch{}
         }
-        internal static string Resolve(string path, string source) {
-            string result = Uninstall.NormalizeRoot(path);
-            RegularPath(result);
-            // Choosing the parent of the source folder picks the source folder itself, when it is
-            // a project.
-            if (Same(result, Path.GetDirectoryName(source)) && ProjectFolder(source)) return source;
-            // A folder that is not a project is searched one level deep. Exactly one project child
-            // is used, two or more throw, and none keeps the folder as chosen.
-            if (!ProjectFolder(result) && Directory.Exists(result)) {
-                string found = null;
-                foreach (string child in Directory.GetDirectories(result)) if (ProjectFolder(child)) {
-                    if (found != null) throw new InvalidOperationException("This folder contains several copies. Choose the EnchantedArmsPC folder you want to use.");
-                    found = child;
+        internal static string CurrentNativeDirectory { get { return Path.Combine(Root, "bin", "graphics-0.3.7"); } }
+        /// <summary>
+        /// Full paths are compared case-insensitively, so relative forms or different casing of the
+        /// same directory do not count as an update.
+        /// </summary>
+        internal static bool NativeUpdateRequired(string nativeDirectory)
+        {
+            return !string.Equals(Path.GetFullPath(nativeDirectory), Path.GetFullPath(CurrentNativeDirectory), StringComparison.OrdinalIgnoreCase);
+        }
+        /// <summary>
+        /// Builds are probed newest first, and the first directory holding the executable wins. bin
+        /// itself is returned as a last resort even if the executable is missing there.
+        /// </summary>
+        internal static string NativeDirectory
+        {
+            get
+            {
+                string current = CurrentNativeDirectory;
+                if (File.Exists(Path.Combine(current, "enchantedarmsrecomp.exe"))) return current;
+                string previous036 = Path.Combine(Root, "bin", "graphics-0.3.6");
+                if (File.Exists(Path.Combine(previous036, "enchantedarmsrecomp.exe"))) return previous036;
+                string previous035 = Path.Combine(Root, "bin", "graphics-0.3.5");
+                if (File.Exists(Path.Combine(previous035, "enchantedarmsrecomp.exe"))) return previous035;
+                string previous034 = Path.Combine(Root, "bin", "graphics-0.3.4");
+                if (File.Exists(Path.Combine(previous034, "enchantedarmsrecomp.exe"))) return previous034;
+                string previous033 = Path.Combine(Root, "bin", "graphics-0.3.3");
+                if (File.Exists(Path.Combine(previous033, "enchantedarmsrecomp.exe"))) return previous033;
+                string previous032 = Path.Combine(Root, "bin", "graphics-0.3.2");
+                if (File.Exists(Path.Combine(previous032, "enchantedarmsrecomp.exe"))) return previous032;
+                string previous031 = Path.Combine(Root, "bin", "graphics-0.3.1");
+                if (File.Exists(Path.Combine(previous031, "enchantedarmsrecomp.exe"))) return previous031;
+                string previous = Path.Combine(Root, "bin", "graphics-0.3.0");
+                if (File.Exists(Path.Combine(previous, "enchantedarmsrecomp.exe"))) return previous;
+                string fallback = Path.Combine(Root, "bin", "graphics-0.2.0");
+                return File.Exists(Path.Combine(fallback, "enchantedarmsrecomp.exe")) ? fallback : Path.Combine(Root, "bin");
+            }
+        }
+        /// <summary>
+        /// Applies the Windows argument-parsing rules: backslashes before a quote are doubled and
+        /// the quote escaped, and trailing backslashes are doubled because the closing quote
+        /// follows them. For example, a\"b becomes "a\\\"b" and C:\dir\ becomes "C:\dir\\".
+        /// </summary>
+        internal static string Quote(string argument) { return "\"" + Regex.Replace(Regex.Replace(argument, @"(\\*)""", @"$1$1\"""), @"(\\+)$", @"$1$1") + "\""; }
+        internal static string Join(params string[] args) { return string.Join(" ", args.Select(Quote)); }
+        internal static string[] GameArguments(Preferences p, string log, string gameRoot = null)
+        {
+            bool nativeCheats = string.Equals(Path.GetFullPath(NativeDirectory), Path.GetFullPath(CurrentNativeDirectory), StringComparison.OrdinalIgnoreCase);
+            // Older native executables reject options they do not know, so the
+            // newer options depend on the current native build being in use.
+            return new[] { "--game_data_root=" + (gameRoot ?? Path.Combine(Local, "game")), "--user_data_root=" + SaveStorage.Selected(Root, p),
+                "--cache_root=" + Path.Combine(Local, "runtime", "cache"), "--log_file=" + log, "--log_level=info", "--log_max_file_size_mb=16", "--log_max_files=3",
+                "--no-ea_trace_input", "--mnk_mode" }.Concat(p.RendererArguments()).Concat(p.ControlArguments(nativeCheats))
+                .Concat(p.CheatArguments(nativeCheats)).Concat(nativeCheats ? new[] { p.FrameTimeGraph ? "--ea_frame_graph" : "--no-ea_frame_graph" } : new string[0]).ToArray();
+        }
+        internal static void Shortcut(string directory, string installation = null)
+        {
+            string executableRoot = installation ?? Root;
+            Directory.CreateDirectory(directory);
+            // The shell object is late-bound, so member names are resolved only when called.
+            Type t = Type.GetTypeFromProgID("WScript.Shell"); object shell = Activator.CreateInstance(t);
+            object shortcut = t.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell,
+                new object[] { Path.Combine(directory, "EnchantedArmsPC.lnk") });
+            try
+            {
+                Type type = shortcut.GetType(); Action<string, object> set = (name, value) => type.InvokeMember(name, BindingFlags.SetProperty, null, shortcut, new object[] { value });
+                set("TargetPath", Path.Combine(executableRoot, "EnchantedArmsLauncher.exe")); set("Arguments", "");
+                set("WorkingDirectory", executableRoot); set("Description", "Open the EnchantedArmsPC launcher");
+                set("IconLocation", Path.Combine(executableRoot, "EnchantedArmsLauncher.exe") + ",0");
+                type.InvokeMember("Save", BindingFlags.InvokeMethod, null, shortcut, null);
+                // 0x2000 is SHCNE_UPDATEITEM and 0x5 is SHCNF_PATHW. This notification comes after
+                // Save so that Explorer refreshes the new shortcut's icon.
+                SHChangeNotify(0x00002000, 0x5, Path.Combine(directory, "EnchantedArmsPC.lnk"), IntPtr.Zero);
+            }
+            finally { Marshal.FinalReleaseComObject(shortcut); Marshal.FinalReleaseComObject(shell); }
+        }
+        [STAThread]
+        private static int Main(string[] args)
+        {
+            // Helper and test modes return before redirection, the exception handlers and the
+            // single-instance mutex.
+            if (args.Length == 2 && args[0] == "--uninstall-helper") return Uninstall.RunHelper(args[1]);
+            if (args.Length == 2 && args[0] == "--uninstall-preview")
+            {
+                Application.EnableVisualStyles();
+                using (var dialog = new UninstallDialog(@"D:\Games\EnchantedArmsPC"))
+                {
+                    // The far off-screen position lets the window be shown and laid out for
+                    // DrawToBitmap without appearing to the user. DoEvents lets it create its
+                    // handle and paint first.
+                    dialog.StartPosition = FormStartPosition.Manual; dialog.Location = new Point(-20000, -20000); dialog.Show(); Application.DoEvents();
+                    using (var bitmap = new Bitmap(dialog.Width, dialog.Height)) { dialog.DrawToBitmap(bitmap, new Rectangle(0, 0, dialog.Width, dialog.Height)); bitmap.Save(args[1], System.Drawing.Imaging.ImageFormat.Png); }
                 }
-                if (found != null) result = found;
+                return 0;
             }
-            return result;
-        }
-        internal static bool Owned(string source, string destination) {
-            try {
-                RegularPath(destination);
-                string owner = Path.Combine(source, ".local", "installation-id.json"), build = Path.Combine(destination, ".local", "build-location-owner.json");
-                RegularPath(owner); RegularPath(build);
-                var sourceValue = Read(owner); var value = Read(build);
-                // Ownership means the destination's owner file names this project and carries the
-                // source folder's installation id. Any failure returns false.
-                return Convert.ToString(value["project"]) == "EnchantedArmsPC" && Convert.ToString(value["source_id"]) == Convert.ToString(sourceValue["id"]);
-            } catch (Exception) { return false; }
-        }
-        internal static string Validate(string path, bool building = false) {
-            if (string.IsNullOrWhiteSpace(path) || !Path.IsPathRooted(path.Trim())) throw new InvalidOperationException("Choose a full folder path for your game.");
-            string result = Resolve(path.Trim(), Program.Root);
-            // UTF-8 needs more than one byte for any non-ASCII character, so a byte count that
-            // differs from the length means the path is not plain ASCII.
-            if (building && Encoding.UTF8.GetByteCount(result) != result.Length) throw new InvalidOperationException("The current build tools need a folder path without accented or non-Latin characters. Choose a folder such as C:\\Games\\EnchantedArmsPC.");
-            RegularPath(result);
-            // The launcher's own folder is accepted before the nesting check below.
-            if (Same(result, Program.Root)) return result;
-            if (Uninstall.IsInside(result, Program.Root) || Uninstall.IsInside(Program.Root, result)) throw new InvalidOperationException("Choose a separate folder outside the current launcher folder.");
-            if (File.Exists(result)) throw new InvalidOperationException("The build location must be a folder.");
-            if (Directory.Exists(result) && Directory.GetFileSystemEntries(result).Length != 0 && !Owned(Program.Root, result)) {
-                // A non-empty folder owned by another source is refused. Otherwise it is accepted
-                // only when it is already a project.
-                if (File.Exists(Path.Combine(result, ".local", "build-location-owner.json")) || !ProjectFolder(result)) throw new InvalidOperationException("Choose this launcher’s folder, an existing EnchantedArmsPC project, or an empty game folder.");
+            if (args.Length == 1 && args[0] == "--uninstall-wait-fixture") { Thread.Sleep(2000); return 0; }
+            if (args.Length == 1 && args[0] == "--lifecycle-fixture") { Thread.Sleep(100); return 0; }
+            if (args.Length == 2 && args[0] == "--launcher-preview")
+            {
+                Application.EnableVisualStyles();
+                using (var launcher = new Launcher(true))
+                {
+                    launcher.StartPosition = FormStartPosition.Manual; launcher.Location = new Point(-20000, -20000); launcher.Show(); Application.DoEvents(); launcher.PerformLayout();
+                    // Only the first child control is captured, not the whole window frame.
+                    Control page = launcher.Controls[0]; using (var bitmap = new Bitmap(page.Width, page.Height)) { page.DrawToBitmap(bitmap, new Rectangle(0, 0, page.Width, page.Height)); bitmap.Save(args[1], System.Drawing.Imaging.ImageFormat.Png); }
+                    launcher.Close();
+                }
+                return 0;
             }
-            return result;
-        }
-        private static bool Complete(string target, bool current) {
-            var install = Read(Path.Combine(target, ".local", "installation.json"));
-            string build = Convert.ToString(install["build"]);
-            // The new build must be exactly 0.3.7. An existing redirect accepts any x.y.z build.
-            if (!Regex.IsMatch(build, @"^\d+\.\d+\.\d+$") || (current && build != "0.3.7")) return false;
-            // Runtime files sit under bin/graphics-<build>, for example bin/graphics-0.3.7.
-            string files = Path.Combine(target, "bin", "graphics-" + build);
-            return File.Exists(Path.Combine(target, "EnchantedArmsLauncher.exe")) && File.Exists(Path.Combine(target, ".local", "game", "default.xex")) && File.Exists(Path.Combine(files, "enchantedarmsrecomp.exe")) && File.Exists(Path.Combine(files, "rexruntimerd.dll")) && File.Exists(Path.Combine(files, "rexgpu-xenosrd.dll"));
-        }
-        private static void Open(string target) {
-            Process.Start(new ProcessStartInfo(Path.Combine(target, "EnchantedArmsLauncher.exe")) { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = target });
-        }
-        internal static void Activate(string target) {
-            // These checks run before the pointer is touched, so a failed build leaves the
-            // previous pointer in place.
-            if (!Owned(Program.Root, target) || !Complete(target, true)) throw new InvalidOperationException("The new build is incomplete. Your previous installation is still available.");
-            Uninstall.ValidateRoot(target, true);
-            var source = Read(Path.Combine(Program.Local, "installation-id.json"));
-            // Writing to a .partial file first keeps the pointer from ever being half-written.
-            // File.Replace needs an existing target, so the first write uses Move instead.
-            string temporary = Pointer + ".partial";
-            File.WriteAllText(temporary, Program.Json.Serialize(new { root = target, source_id = Convert.ToString(source["id"]) }));
-            if (File.Exists(Pointer)) File.Replace(temporary, Pointer, null); else File.Move(temporary, Pointer);
-            Open(target);
-            try {
-                string desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
-                string shortcut = Path.Combine(desktop, "EnchantedArmsPC.lnk");
-                // Only a desktop shortcut that points at this launcher is moved. A failure here is
-                // only logged, because the game has already been opened.
-                if (File.Exists(shortcut) && Uninstall.ShortcutTargets(shortcut, Path.Combine(Program.Root, "EnchantedArmsLauncher.exe"))) Program.Shortcut(desktop, target);
-            } catch (Exception error) { Program.Diagnostic("Could not update desktop shortcut: " + error.Message); }
-        }
-        internal static void UseCurrentFolder() {
-            // Without the pointer, TryRedirect returns false and this folder is used.
-            if (File.Exists(Pointer)) File.Delete(Pointer);
-            Unavailable = null;
-        }
-        internal static bool TryRedirect() {
-            if (!File.Exists(Pointer)) return false;
-            try {
-                var value = Read(Pointer);
-                string target = Convert.ToString(value["root"]);
-                // A pointer naming this launcher's own folder means there is no redirect.
-                if (Same(target, Program.Root)) return false;
-                string source = Convert.ToString(Read(Path.Combine(Program.Local, "installation-id.json"))["id"]);
-                // A source_id that does not match this installation's id means the pointer belongs
-                // to another installation.
-                if (Convert.ToString(value["source_id"]) != source || !Owned(Program.Root, target) || !Complete(target, false)) throw new InvalidOperationException("Build folder unavailable");
-                Uninstall.ValidateRoot(target, true);
-                Open(target);
-                return true;
-            } catch (Exception error) {
-                Program.Diagnostic("Could not open build folder: " + error.Message);
-                Unavailable = "Your build folder is unavailable. Reconnect its drive or open Settings → Game.";
-                return false;
+            if (args.Length == 1 && args[0] == "--launch-context")
+            {
+                Directory.CreateDirectory(Path.Combine(Local, "logs"));
+                File.WriteAllText(Path.Combine(Local, "logs", "launch-context.json"), Json.Serialize(new
+                {
+                    desktop = DesktopContext(), sessionId = Process.GetCurrentProcess().SessionId, interactive = Environment.UserInteractive
+                }));
+                return 0;
             }
+            if ((args.Length == 2 && args[0] == "--graphics-preview") || (args.Length == 3 && args[0] == "--settings-preview"))
+            {
+                int page = 0;
+                // Exit code 2 marks a bad page. The check assumes SettingsPage values run from 0
+                // to count minus 1, and --graphics-preview always uses page 0.
+                if (args.Length == 3 && (!int.TryParse(args[1], out page) ||
+                    page < 0 || page >= Enum.GetValues(typeof(SettingsPage)).Length)) return 2;
+                Application.EnableVisualStyles();
+                using (var window = new SettingsWindow(new Preferences { Upscaler = "fsr", PostAA = "fxaa", Scale = 2, Anisotropy = 5,
+                    Dither = true, TextureDetail = 1, FrameLimit = 60 }, false, false, (SettingsPage)page))
+                {
+                    window.StartPosition = FormStartPosition.Manual; window.Location = new Point(-20000, -20000); window.Show(); Application.DoEvents();
+                    window.PerformLayout();
+                    using (var bitmap = new Bitmap(window.Width, window.Height))
+                    { window.DrawToBitmap(bitmap, new Rectangle(0, 0, window.Width, window.Height));
+                        // The output path is the last argument in both preview forms.
+                        bitmap.Save(args[args.Length - 1], System.Drawing.Imaging.ImageFormat.Png); }
+                }
+                return 0;
+            }
+            if (args.Length == 2 && args[0] == "--shortcut-test") { Shortcut(args[1]); return 0; }
+            if (args.Length == 1 && args[0] == "--self-test") return LauncherSelfTests.Run();
+            Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false);
+            if (InstallLocation.TryRedirect()) return 0;
+            // UI exceptions are logged and shown, and the message loop keeps running.
+            Application.ThreadException += (s, e) => { Diagnostic("UI exception: " + e.Exception); MessageBox.Show(e.Exception.Message + "\r\nDetails: .local/logs/launcher.log", "EnchantedArmsPC", MessageBoxButtons.OK, MessageBoxIcon.Error); };
+            AppDomain.CurrentDomain.UnhandledException += (s, e) => Diagnostic("Unhandled exception: " + e.ExceptionObject);
+            string desktop = DesktopContext();
+            // Keep launches for one installation independent per Windows desktop/
+            // station.
+            string instanceName = InstanceName(Root, desktop);
+            // The mutex is owned from creation and held until the using block ends. createdNew is
+            // false when another launcher for this installation and desktop holds it.
+            bool createdNew; using (var instance = new Mutex(true, instanceName, out createdNew))
+            {
+                if (!createdNew)
+                {
+                    // Report missing events separately from an unanswered request.
+                    try
+                    {
+                        using (var acknowledged = EventWaitHandle.OpenExisting(instanceName + ".Ack"))
+                        using (var activate = EventWaitHandle.OpenExisting(instanceName + ".Activate"))
+                        {
+                            // Ack is cleared before Activate is signalled, so a leftover
+                            // acknowledgement is not taken as the reply. The other launcher then
+                            // has 5000 ms to answer.
+                            acknowledged.Reset(); activate.Set();
+                            if (acknowledged.WaitOne(5000)) { Diagnostic("Existing launcher acknowledged Activate"); return 0; }
+                        }
+                    }
+                    catch (WaitHandleCannotBeOpenedException error) { Diagnostic("Existing launcher request failed: " + error.Message); }
+                    Diagnostic("Existing launcher did not acknowledge the request");
+                    MessageBox.Show("The existing launcher is not responding. Close it and open EnchantedArmsLauncher.exe again. Your game and saves are unchanged.\r\nDetails: .local/logs/launcher.log", "EnchantedArmsPC", MessageBoxButtons.OK, MessageBoxIcon.Error); return 1;
+                }
+                // The events are auto-reset, so each Set releases exactly one wait. The static
+                // fields are valid only inside these using blocks.
+                using (PlayRequest = new EventWaitHandle(false, EventResetMode.AutoReset, instanceName + ".Play"))
+                using (ActivateRequest = new EventWaitHandle(false, EventResetMode.AutoReset, instanceName + ".Activate"))
+                using (RequestAcknowledged = new EventWaitHandle(false, EventResetMode.AutoReset, instanceName + ".Ack"))
+                {
+                    Diagnostic("Launcher started " + Version + ", desktop=" + desktop + ", session=" + Process.GetCurrentProcess().SessionId);
+                    Application.Run(new Launcher(false));
+                    Diagnostic("Launcher window closed; exiting");
+                }
+            }
+            // End the process explicitly so no lingering UI thread keeps it alive.
+            Environment.Exit(0); return 0;
         }
     }
 }
