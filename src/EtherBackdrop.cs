@@ -2,9 +2,6 @@ using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Text;
-using System.Linq;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace EnchantedArmsPC {

@@ -1,5 +1,3 @@
-using System;
-
 namespace EnchantedArmsPC {
 // Release constants for the launcher, its native runtime, and the update channel.
 internal static class ReleaseInfo {

@@ -1,7 +1,4 @@
-using System.ComponentModel;
 using System.Drawing;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace EnchantedArmsPC {

@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing;
 using System.IO;
 using System.Threading;
 using System.Windows.Forms;
-using Microsoft.Win32.SafeHandles;
 namespace EnchantedArmsPC {
 enum SettingsPage {
  Graphics,Display,Game,Controls,Textures,Cheats,Updates
