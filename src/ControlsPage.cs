@@ -7,7 +7,7 @@ namespace EnchantedArmsPC {
         private static CheckBox Check(string text) { return new CheckBox { Text = text, AutoSize = true, ForeColor = Theme.Text }; }
         private static NumericUpDown Number(int min, int max) { return new NumericUpDown { Minimum = min, Maximum = max, Width = 90, BackColor = Theme.Panel, ForeColor = Theme.Text }; }
 
-        private readonly System.Windows.Forms.TextBox[] keys = new System.Windows.Forms.TextBox[Preferences.ControlNames.Length];
+        private readonly TextBox[] keys = new TextBox[Preferences.ControlNames.Length];
         private readonly ComboBox[] pads = new ComboBox[14];
 
         private readonly NumericUpDown left = Number(0, 40);
@@ -30,7 +30,7 @@ namespace EnchantedArmsPC {
             row("Button", Theme.Label("Keyboard", 165), Theme.Label("Controller", 150));
             for (int i = 0; i < keys.Length; i++) {
                 int index = i;
-                keys[i] = new System.Windows.Forms.TextBox { Width = 165, BackColor = Theme.Panel, ForeColor = Theme.Text, ReadOnly = true, BorderStyle = BorderStyle.FixedSingle };
+                keys[i] = new TextBox { Width = 165, BackColor = Theme.Panel, ForeColor = Theme.Text, ReadOnly = true, BorderStyle = BorderStyle.FixedSingle };
                 // Without this, arrow, Tab and similar keys would move focus instead of reaching
                 // KeyDown, so they could not be bound.
                 keys[i].PreviewKeyDown += (s, e) => { e.IsInputKey = true; };

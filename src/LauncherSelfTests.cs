@@ -32,14 +32,14 @@ namespace EnchantedArmsPC
                 // The French culture uses a comma as its decimal separator, so these checks fail
                 // if renderer arguments are formatted with the current culture instead of with a
                 // period.
-                System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("fr-FR");
+                Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("fr-FR");
                 load.Upscaler = "fsr"; load.Sharpness = 80;
                 // Sharpness 80 must come out as 0.4 for the fsr option and 0.8 for the cas option.
                 if (!load.RendererArguments().Contains("--present_fsr_sharpness_reduction=0.4")) return 4;
                 load.Upscaler = "cas";
                 if (!load.RendererArguments().Contains("--present_cas_additional_sharpness=0.8")) return 5;
             }
-            finally { System.Threading.Thread.CurrentThread.CurrentCulture = old; }
+            finally { Thread.CurrentThread.CurrentCulture = old; }
             // JSON serialization must round-trip any selected upscaler.
             Preferences loaded = Program.Json.Deserialize<Preferences>(Program.Json.Serialize(load));
             if (loaded.Upscaler != "cas" || loaded.Sharpness != 80) return 6;

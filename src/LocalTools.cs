@@ -10,7 +10,7 @@ namespace EnchantedArmsPC
 {
     internal static class LocalTools
     {
-        internal static string Python { get { return System.IO.Path.Combine(Program.Local, "python", "python.exe"); } }
+        internal static string Python { get { return Path.Combine(Program.Local, "python", "python.exe"); } }
         internal static Task<Dictionary<string, object>> Run(string script, params string[] arguments) { return Run(script, CancellationToken.None, arguments); }
         /// <summary>
         /// This runs tools\script with the bundled Python and returns the JSON object the script
@@ -29,7 +29,7 @@ namespace EnchantedArmsPC
             {
                 // The process can exit between the HasExited check and Kill, so the errors from
                 // that race are swallowed.
-                try { if (!process.HasExited) process.Kill(); } catch (InvalidOperationException) { } catch (System.ComponentModel.Win32Exception) { }
+                try { if (!process.HasExited) process.Kill(); } catch (InvalidOperationException) { } catch (Win32Exception) { }
             }))
             {
                 // Both pipes are drained asynchronously before the wait, so a child that fills one
