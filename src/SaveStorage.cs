@@ -57,7 +57,7 @@ namespace EnchantedArmsPC {
             // All targets are checked before anything is written, so a conflict leaves the
             // destination untouched. Identical existing files are allowed, so a rerun after an
             // interrupted copy can resume.
-            List<string> files=Files(source), existing=Files(destination);
+            List<string> files=Files(source); Files(destination);
             foreach(string file in files) {
                 // Relies on source having no trailing separator: source C:\S and file C:\S\a\b.bin
                 // give a\b.bin.
