@@ -202,22 +202,22 @@ namespace EnchantedArmsPC
             if (settingsResult != 0) return settingsResult;
             // A unique temp name keeps concurrent runs apart, and the finally block removes the
             // file.
-            string LogFixture = Path.Combine(Path.GetTempPath(), "ea-log-test-" + Guid.NewGuid().ToString("N") + ".txt");
+            string logFixture = Path.Combine(Path.GetTempPath(), "ea-log-test-" + Guid.NewGuid().ToString("N") + ".txt");
             try
             {
                 // Once the limit of 16 is passed, a "limit reached" marker is written, later lines
                 // are dropped, and the file stays under 200 characters.
-                using (SetupLog log = new SetupLog(LogFixture, 16))
+                using (SetupLog log = new SetupLog(logFixture, 16))
                 {
                     log.WriteLine("first");
                     log.WriteLine(new string('x', 1000));
                     log.WriteLine("must-not-appear");
                 }
-                string text = File.ReadAllText(LogFixture);
+                string text = File.ReadAllText(logFixture);
                 if (!text.StartsWith("first") || !text.Contains("limit reached") ||
                     text.Contains("must-not-appear") || text.Length > 200) return 19;
             }
-            finally { if (File.Exists(LogFixture)) File.Delete(LogFixture); }
+            finally { if (File.Exists(logFixture)) File.Delete(logFixture); }
             using (Launcher window = new Launcher(true))
             {
                 window.StartPosition = FormStartPosition.Manual;

@@ -52,7 +52,7 @@ internal sealed class SettingsWindow : Form {
   root.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,160));root.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));root.RowStyles.Add(new RowStyle(SizeType.Absolute,85));root.RowStyles.Add(new RowStyle(SizeType.Percent,100));root.RowStyles.Add(new RowStyle(SizeType.Absolute,60));Controls.Add(root);
   FlowLayoutPanel titleBlock=new FlowLayoutPanel{Dock=DockStyle.Fill,WrapContents=false,FlowDirection=FlowDirection.TopDown,Padding=new Padding(4,0,0,0)};
   Label title=Theme.Heading("Settings");title.Margin=new Padding(0,0,0,0);titleBlock.Controls.Add(title);
-  Label title2=Theme.Label("Changes apply the next time you play.",700);title2.Margin=new Padding(0,4,0,0);titleBlock.Controls.Add(title2);root.Controls.Add(titleBlock,0,0);root.SetColumnSpan(titleBlock,2);
+  Label subtitle=Theme.Label("Changes apply the next time you play.",700);subtitle.Margin=new Padding(0,4,0,0);titleBlock.Controls.Add(subtitle);root.Controls.Add(titleBlock,0,0);root.SetColumnSpan(titleBlock,2);
   FlowLayoutPanel nav=new FlowLayoutPanel{Dock=DockStyle.Fill,FlowDirection=FlowDirection.TopDown,WrapContents=false};root.Controls.Add(nav,0,1);
   Panel host=new Panel{Dock=DockStyle.Fill};root.Controls.Add(host,1,1);
   string[] names=Enum.GetNames(typeof(SettingsPage));
