@@ -89,7 +89,7 @@ namespace EnchantedArmsPC {
             var install = Read(Path.Combine(target, ".local", "installation.json"));
             string build = Convert.ToString(install["build"]);
             // The new build must be exactly 0.3.7. An existing redirect accepts any x.y.z build.
-            if (!Regex.IsMatch(build, @"^\d+\.\d+\.\d+$") || (current && build != "0.3.7")) return false;
+            if (!Regex.IsMatch(build, @"^\d+\.\d+\.\d+$") || (current && build != ReleaseInfo.NativeVersion)) return false;
             // Runtime files sit under bin/graphics-<build>, for example bin/graphics-0.3.7.
             string files = Path.Combine(target, "bin", "graphics-" + build);
             return File.Exists(Path.Combine(target, "EnchantedArmsLauncher.exe")) && File.Exists(Path.Combine(target, ".local", "game", "default.xex")) && File.Exists(Path.Combine(files, "enchantedarmsrecomp.exe")) && File.Exists(Path.Combine(files, "rexruntimerd.dll")) && File.Exists(Path.Combine(files, "rexgpu-xenosrd.dll"));

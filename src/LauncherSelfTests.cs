@@ -243,7 +243,7 @@ namespace EnchantedArmsPC
                 window.Close();
             }
             // Only the first three version parts are compared.
-            if (typeof(Program).Assembly.GetName().Version.ToString(3) != "0.5.8") return 22;
+            if (typeof(Program).Assembly.GetName().Version.ToString(3) != ReleaseInfo.Version) return 22;
             int uninstall = UninstallSelfTests.Run();
             if (uninstall != 0) return uninstall;
             SaveStorageSelfTests.Run();

@@ -69,7 +69,7 @@ namespace EnchantedArmsPC
                     if (File.Exists(log) && new FileInfo(log).Length > 2097152) File.WriteAllText(log, "");
                     File.AppendAllText(log, DateTime.UtcNow.ToString("o") + " [" + Process.GetCurrentProcess().Id + "] " + message + Environment.NewLine);}catch{}
         }
-        internal static string CurrentNativeDirectory { get { return Path.Combine(Root, "bin", "graphics-0.3.7"); } }
+        internal static string CurrentNativeDirectory { get { return Path.Combine(Root, "bin", "graphics-" + ReleaseInfo.NativeVersion); } }
         /// <summary>
         /// Full paths are compared case-insensitively, so relative forms or different casing of the
         /// same directory do not count as an update.
